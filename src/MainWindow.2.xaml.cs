@@ -112,7 +112,7 @@ public partial class MainWindow : Window
         catch { }
     }
 
-    void ShowCheck(bool checking, string? label)
+    void ShowCheck(bool checking, string? label = null)
     {
         if (checking)
         {

@@ -6,12 +6,12 @@ namespace ViceLauncher;
 
 public partial class MainWindow
 {
-    static readonly (string id, string title)[] RetiredPorts =
+    static readonly (string Id, string Name)[] RetiredPorts =
     {
         ("belobug-amd", "Belobug VIctory (AMD)"),
     };
 
-    internal static int ExeScore(string name)
+    internal static int ScoreExecutable(string name)
     {
         var n = name.ToLowerInvariant();
         var score = 0;

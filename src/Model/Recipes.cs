@@ -49,7 +49,12 @@ public sealed class PortState
     public bool CanLaunch => IsReady && !string.IsNullOrEmpty(Exe) && System.IO.File.Exists(Exe!);
 }
 
-public enum FlagKind { Note, Bool, Choice, Value }
+public enum FlagKind
+{
+    Note, Bool, Choice, Value, Env,
+    // One no-value kind goes by all of these names: a switch that is passed alone when ticked.
+    Switch = Bool, Toggle = Bool, Plain = Bool
+}
 
 /// <summary>One option from a recipe.</summary>
 public sealed class FlagOption

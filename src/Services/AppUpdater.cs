@@ -40,7 +40,7 @@ public static class AppUpdater
     /// The newest published release, or null when there is none, the tag will
     /// not parse, or it is not actually newer than what is running.
     /// </summary>
-    public static async Task<AppRelease?> LatestAsync(CancellationToken ct)
+    public static async Task<AppRelease?> LatestAsync(CancellationToken ct = default)
     {
         using var http = Client();
         // Only a non-success status gives null. A network failure or cancellation still throws to
@@ -89,7 +89,7 @@ public static class AppUpdater
     /// Download the installer to the temp folder and verify it against the
     /// checksum GitHub publishes with the asset. Returns the local path.
     /// </summary>
-    public static async Task<string> DownloadAsync(AppRelease release, IProgress<double>? progress, CancellationToken ct)
+    public static async Task<string> DownloadAsync(AppRelease release, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         var dir = Path.Combine(Path.GetTempPath(), "ViceLauncher-update");
         Directory.CreateDirectory(dir);

@@ -98,7 +98,7 @@ namespace ViceLauncher.Services
         }
 
         /// <summary>Fetch the port's README so its own documented flags can be found.</summary>
-        public static async Task<string?> FetchReadmeAsync(Recipe recipe, CancellationToken ct)
+        public static async Task<string?> FetchReadmeAsync(Recipe recipe, CancellationToken ct = default)
         {
             if (string.IsNullOrWhiteSpace(recipe.Repo)) return null;
 
@@ -144,9 +144,10 @@ namespace ViceLauncher.Services
 
         static string Clean(string line)
         {
+            // Badges go first, or the link rule would leave their "!alt" behind.
+            var s = Regex.Replace(line, @"!\[[^\]]*\]\([^)]*\)", "");                  // badges
             // Link text survives and the address is dropped.
-            var s = Regex.Replace(line, @"\[([^\]]*)\]\([^)]*\)", "$1");            // [text](url) -> text
-            s = Regex.Replace(s, @"!\[[^\]]*\]\([^)]*\)", "");                      // badges
+            s = Regex.Replace(s, @"\[([^\]]*)\]\([^)]*\)", "$1");                      // [text](url) -> text
             // Pipes become spaces so table cells read as separate words.
             s = s.Replace("**", "").Replace("__", "").Replace("`", "").Replace("|", " ");
             s = Regex.Replace(s, @"^[\-\*\d\.\)>\s]+", "");                          // list markers

@@ -372,7 +372,7 @@ public static class PortTools
     /// Link the install against the game folder again and refresh the stored snapshot.
     /// </summary>
     public static async Task<LinkResult> RepairAsync(Settings s, string id, Recipe recipe,
-        PortState state, Action<string> log, CancellationToken ct)
+        PortState state, Action<string> log, CancellationToken ct = default)
     {
         var gameRoot = s.GameFolder;
         if (string.IsNullOrWhiteSpace(gameRoot) || !Directory.Exists(gameRoot))

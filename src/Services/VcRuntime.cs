@@ -97,7 +97,7 @@ public static class VcRuntime
     /// runs until Microsoft's signature on the file checks out.
     /// </summary>
     public static async Task<(bool ok, string message)> InstallAsync(Action<string> log,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // The temp file has a fixed name. A leftover from an earlier run is overwritten, and the
         // finally block removes it whatever the outcome.
