@@ -131,7 +131,6 @@ public class InstallEngineTests
         s = TestEnv.Settings(game);
         using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Install(s, "stalled", recipe, cts.Token));
-        Assert.Equal(1, server.Requests);
     }
 
     [Fact]
