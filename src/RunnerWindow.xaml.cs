@@ -55,7 +55,7 @@ public partial class RunnerWindow : Window
         var id = IdBox.Text.Trim();
         var name = NameBox.Text.Trim();
         if (id.Length == 0) { Refuse("Give the runner an id.", IdBox); return; }
-        if (!IsSafeId(id)) { Refuse("The id names a folder, so it cannot hold \\ / : * ? \" < > | or be . or ..", IdBox); return; }
+        if (!TrackerClient.IsSafeId(id)) { Refuse("The id names a folder, so it cannot hold \\ / : * ? \" < > | or be . or ..", IdBox); return; }
         // Only a new entry can collide: an edited one keeps its own id.
         if (_entry == null && (_existingIds.Contains(id, StringComparer.OrdinalIgnoreCase) || RunnerCatalog.Has(id)))
         {
@@ -102,17 +102,5 @@ public partial class RunnerWindow : Window
     {
         StatusText.Text = message;
         field.Focus();
-    }
-
-    /// <summary>
-    /// The same rule TrackerClient applies to the ids it accepts: a single folder name, never "."
-    /// or "..", with no character a file name cannot hold and no separator.
-    /// </summary>
-    private static bool IsSafeId(string id)
-    {
-        if (string.IsNullOrWhiteSpace(id) || id is "." or "..") return false;
-        if (id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return false;
-        // GetInvalidFileNameChars differs by platform, so both separators are checked explicitly.
-        return !id.Contains('\\') && !id.Contains('/');
     }
 }

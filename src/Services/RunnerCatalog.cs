@@ -62,7 +62,7 @@ public static class RunnerCatalog
     /// <summary>Writes (or overwrites) a user entry as runners/&lt;id&gt;.json and reloads.</summary>
     public static void Save(RunnerEntry entry)
     {
-        if (!IsSafeId(entry.Id)) throw new ArgumentException("A runner id must be a plain file name: " + entry.Id);
+        if (!TrackerClient.IsSafeId(entry.Id)) throw new ArgumentException("A runner id must be a plain file name: " + entry.Id);
         Directory.CreateDirectory(UserDir);
         File.WriteAllText(Path.Combine(UserDir, entry.Id + ".json"), JsonSerializer.Serialize(entry, Opts));
         Load();
@@ -71,7 +71,7 @@ public static class RunnerCatalog
     /// <summary>Deletes a user entry and reloads. A built-in entry of the same id shows again.</summary>
     public static void Remove(string id)
     {
-        if (!IsSafeId(id)) return;
+        if (!TrackerClient.IsSafeId(id)) return;
         var path = Path.Combine(UserDir, id + ".json");
         if (File.Exists(path)) File.Delete(path);
         Load();
@@ -93,7 +93,7 @@ public static class RunnerCatalog
                     if (e is null) continue;
                     // The file name is the id when the entry names none.
                     if (string.IsNullOrWhiteSpace(e.Id)) e.Id = Path.GetFileNameWithoutExtension(file);
-                    if (!IsSafeId(e.Id)) continue;
+                    if (!TrackerClient.IsSafeId(e.Id)) continue;
                     e.Recipe.Id = e.Id;
                     if (string.IsNullOrWhiteSpace(e.Recipe.Repo))
                     {
@@ -108,8 +108,4 @@ public static class RunnerCatalog
         }
         return new Snapshot(entries, user);
     }
-
-    private static bool IsSafeId(string id) =>
-        !string.IsNullOrWhiteSpace(id) && id is not "." and not ".."
-        && id.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && !id.Contains('\\') && !id.Contains('/');
 }

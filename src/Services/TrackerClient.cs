@@ -275,7 +275,7 @@ public static class TrackerClient
             .Select(x => x.GetString() ?? "").Where(x => x.Length > 0).ToArray();
     }
 
-    private static bool IsSafeId(string id)
+    internal static bool IsSafeId(string id)
     {
         if (string.IsNullOrWhiteSpace(id) || id is "." or "..") return false;
         if (id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return false;
