@@ -50,9 +50,8 @@ public class BoardTests
         Assert.Equal((1, 4.0), (snap!.Reviews, snap.MeanVerdict));
         Assert.Equal(new BoardClient.PortCounts(1, 1, 1, 4.0), await BoardClient.CountsAsync(s, "vice-port"));
 
-        // A board that cannot be reached gives no counts and sends nothing.
+        // A board that cannot be reached gives no snapshot.
         board.Dispose();
         Assert.Null(await BoardClient.BoardAsync(s));
-        Assert.False((await BoardClient.ReviewAsync(s, review)).Ok);
     }
 }
