@@ -23,25 +23,52 @@ public class LaunchTests
         return path;
     }
 
+    /// <summary>As the window launches: args from the recipe and flags plus the preset's, the
+    /// environment from the flags then PortTools.LaunchEnv, the recipe's stdin; then the run report.</summary>
     [Fact]
-    public async Task APortRunsWithItsArgumentsEnvironmentAndInputAndReportsItsExit()
+    public async Task APortRunsWithItsArgumentsEnvironmentAndInputAndLeavesARunReport()
     {
-        var exe = Script("echo \"args: $*\"\nread answer\necho \"stdin: $answer\"\necho \"bvh: $VICTORY_BVH\"\npwd\necho oops >&2\nexit 3\n");
-        var args = Runner.BuildArgs(new Recipe { Run = new RunSpec { Args = "{gameExe} --execute" } }, Flags, "/games/vi", exe);
+        var s = TestEnv.Settings();
+        s.GpuAdapter = "GeForce RTX 4070";
+        s.LogLevel = "debug";
+        var exe = Script("echo \"args: $*\"\nread answer\necho \"stdin: $answer\"\n" +
+                         "echo \"env: $VICTORY_BVH $VICTORY_ADAPTER $RUST_LOG $MODE\"\npwd\necho oops >&2\nexit 3\n");
+        var recipe = new Recipe
+        {
+            Id = "vice", GpuEnv = "VICTORY_ADAPTER", Flags = Flags,
+            Run = new RunSpec { Args = "{gameExe} --execute", Stdin = "yes" },
+            Presets = [new LaunchPreset { Name = "Fast", Env = { ["MODE"] = "fast" }, Args = "--fast" }],
+        };
+        PortTools.SavePrefs(s, "vice", new PortPrefs { ActivePreset = "fast" });
+        var args = Runner.BuildArgs(recipe, Flags, "/games/vi", exe);
+        var env = Runner.BuildEnv(Flags);
+        foreach (var (key, value) in PortTools.LaunchEnv(s, "vice", recipe)) env[key] = value;
+        if (PortTools.ActivePreset(s, recipe, "vice") is not null) args += " " + PortTools.LaunchArgs(s, recipe, "vice");
         var work = Path.Combine(TestEnv.Temp("run"), "fresh");
         var lines = new List<string>();
         Process? started = null;
 
-        var code = await Runner.RunAsync("/bin/sh", work, args, Runner.BuildEnv(Flags),
-            l => { lock (lines) lines.Add(l); }, CancellationToken.None, p => started = p, stdin: "yes");
+        var code = await Runner.RunAsync("/bin/sh", work, args, env,
+            l => { lock (lines) lines.Add(l); }, CancellationToken.None, p => started = p, recipe.Run.Stdin);
 
         Assert.Equal(3, code);
         Assert.NotNull(started);
-        Assert.Contains("args: --execute --validate --console series x", lines);
+        Assert.Contains("args: --execute --validate --console series x --fast", lines);
         Assert.Contains("stdin: yes", lines);
-        Assert.Contains("bvh: 0", lines);
+        Assert.Contains("env: 0 GeForce RTX 4070 debug fast", lines);
         Assert.Contains(work, lines);
         Assert.Contains("oops", lines);
+
+        var output = string.Join("\n", lines);
+        var report = PortTools.WriteRunReport(s, "vice/x", "Vice Port", code, TimeSpan.FromSeconds(12.6), "/bin/sh " + args, env,
+            FailureClassifier.Classify(code, output).Reason, FailureClassifier.Tail(output));
+        Assert.Equal(PortTools.ReportsDir(s), Path.GetDirectoryName(report));
+        Assert.StartsWith("vice_x-", Path.GetFileName(report));
+        var text = File.ReadAllText(report);
+        foreach (var part in new[] { "Vice Port — run report", "exit code:  3", "ran for:    13 s", "command:    /bin/sh " + args, "  MODE=fast\n  RUST_LOG=debug\n", "oops" })
+            Assert.Contains(part, text.Replace("\r", ""));
+        s.OutputFolder = exe; // a file, so no reports folder can be made
+        Assert.Equal("", PortTools.WriteRunReport(s, "vice", "Vice Port", 3, TimeSpan.Zero, "x", env, "", ""));
     }
 
     [Fact]

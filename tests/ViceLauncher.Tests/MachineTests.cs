@@ -80,5 +80,10 @@ public class MachineTests
         Assert.Equal(work, VcRuntime.TargetFolder(s, "vice", gone));
         var bin = Directory.CreateDirectory(Path.Combine(port, "app", "bin")).FullName;
         Assert.Equal(bin, VcRuntime.TargetFolder(s, "vice", new PortState { Exe = Path.Combine(bin, "port.exe"), WorkDir = work }));
+
+        // Nothing unsigned, or missing, passes for Microsoft's installer.
+        File.WriteAllBytes(Path.Combine(bin, "vc_redist.x64.exe"), new byte[64]);
+        Assert.False(VcRuntime.IsSignedByMicrosoft(Path.Combine(bin, "vc_redist.x64.exe")));
+        Assert.False(VcRuntime.IsSignedByMicrosoft(Path.Combine(bin, "not-there.dll")));
     }
 }
