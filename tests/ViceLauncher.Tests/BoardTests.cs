@@ -50,8 +50,11 @@ public class BoardTests
         Assert.Equal((1, 4.0), (snap!.Reviews, snap.MeanVerdict));
         Assert.Equal(new BoardClient.PortCounts(1, 1, 1, 4.0), await BoardClient.CountsAsync(s, "vice-port"));
 
-        // A board that cannot be reached gives no snapshot.
+        // A board that cannot be reached gives no snapshot, and a review says nothing was sent.
         board.Dispose();
         Assert.Null(await BoardClient.BoardAsync(s));
+        var offline = await BoardClient.ReviewAsync(s, review);
+        Assert.False(offline.Ok);
+        Assert.Contains("nothing was sent", offline.Message);
     }
 }
