@@ -38,6 +38,12 @@ public class MachineTests
         var loose = SystemInfo.Scan(other);
         Assert.Equal("c.exe", Path.GetFileName(loose.Exe));
         Assert.False(loose.LooksLikeGame);
+        // The Tools window's check names what such a folder lacks, and nothing for the full one.
+        Assert.Empty(GameBuildCheck.Check(scan));
+        var lacks = GameBuildCheck.Check(loose).ToList();
+        Assert.Equal(2, lacks.Count);
+        Assert.Contains(lacks, l => l.Contains("MicrosoftGame.config"));
+        Assert.Contains(lacks, l => l.Contains(".rpf"));
 
         var missing = SystemInfo.Scan(Path.Combine(other, "nope"));
         Assert.Equal((0, null, false), (missing.FileCount, missing.Exe, missing.LooksLikeGame));

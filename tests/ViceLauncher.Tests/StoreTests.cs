@@ -102,3 +102,23 @@ public class WorkspaceTests
         Assert.False(StarAsk.Due(TimeSpan.FromMinutes(30), true));
     }
 }
+
+public class DebugLogTests
+{
+    [Fact]
+    public void ARunWritesItsOwnLogBetweenStartAndStop()
+    {
+        TestEnv.Init();
+        var mark = Guid.NewGuid().ToString("N");
+        DebugLog.Write("app", "before " + mark);
+        DebugLog.Start(new Settings(), new[] { "--x" });
+        DebugLog.Write("tracker", "during " + mark);
+        DebugLog.Stop();
+        DebugLog.Write("app", "after " + mark);
+
+        var text = string.Concat(Directory.GetFiles(DebugLog.Folder, "debug-*.log").Select(File.ReadAllText));
+        Assert.Contains("[tracker] during " + mark, text);
+        Assert.DoesNotContain("before " + mark, text);
+        Assert.DoesNotContain("after " + mark, text);
+    }
+}
