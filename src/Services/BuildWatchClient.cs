@@ -150,7 +150,7 @@ public static class BuildWatchClient
     }
 
     // A repo link points at github.com/owner/repo; anything else has no repo.
-    static string RepoOf(string url)
+    internal static string RepoOf(string url)
     {
         const string gh = "https://github.com/";
         if (!url.StartsWith(gh, StringComparison.OrdinalIgnoreCase))

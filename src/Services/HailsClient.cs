@@ -82,7 +82,7 @@ public static class HailsClient
             // The header and the |---| line have no link and fall out here.
             var link = cells.Select(c => Link.Match(c)).FirstOrDefault(m => m.Success);
             if (link is null) continue;
-            var repo = RepoOf(link.Groups[2].Value);
+            var repo = BuildWatchClient.RepoOf(link.Groups[2].Value.Trim());
             if (repo.Length == 0) continue;
 
             var percent = cells.Select(c => Share.Match(c)).FirstOrDefault(m => m.Success);
@@ -117,16 +117,5 @@ public static class HailsClient
             .TrimEnd('/');
         if (r.EndsWith(".git", StringComparison.OrdinalIgnoreCase)) r = r[..^4];
         return r.Trim('/').ToLowerInvariant();
-    }
-
-    // A link to github.com/owner/repo gives owner/repo; anything else has no repo.
-    static string RepoOf(string url)
-    {
-        const string gh = "https://github.com/";
-        if (!url.Trim().StartsWith(gh, StringComparison.OrdinalIgnoreCase)) return "";
-        var tail = url.Trim()[gh.Length..].Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
-        if (tail.Length < 2) return "";
-        var name = tail[1].EndsWith(".git", StringComparison.OrdinalIgnoreCase) ? tail[1][..^4] : tail[1];
-        return name.Length == 0 ? "" : tail[0] + "/" + name;
     }
 }
