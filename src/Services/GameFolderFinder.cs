@@ -3,8 +3,6 @@ namespace ViceLauncher.Services;
 /// <summary>Looks for the game on the PC's fixed drives.</summary>
 public static class GameFolderFinder
 {
-    // The same names SystemInfo.Scan tries, in its order.
-    static readonly string[] ExeNames = { "game_scarlett_master.exe", "GTA6.exe", "Default.exe" };
     static readonly string[] SkipFolders = { "Windows", "$Recycle.Bin", "System Volume Information" };
 
     /// <summary>
@@ -24,7 +22,7 @@ public static class GameFolderFinder
             {
                 ct.ThrowIfCancellationRequested();
                 var dir = queue.Dequeue();
-                if (ExeNames.Any(n => File.Exists(Path.Combine(dir, n)))) return dir;
+                if (InstallEngine.GameExeNames.Any(n => File.Exists(Path.Combine(dir, n)))) return dir;
                 try
                 {
                     foreach (var sub in Directory.EnumerateDirectories(dir, "*", options))
