@@ -65,6 +65,7 @@ public partial class App : Application
         // copy is open. The self-test result becomes the exit code.
         if (e.Args.Any(a => string.Equals(a, "--selftest", StringComparison.OrdinalIgnoreCase)))
         {
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             Shutdown(SelfTest.Run());
             return;
         }
@@ -133,7 +134,7 @@ public partial class App : Application
 
     private static void Delete(string path)
     {
-        try { if (System.IO.Directory.Exists(path)) System.IO.Directory.Delete(path, true); }
+        try { FsUtil.DeleteTree(path); }
         catch { }
     }
 

@@ -85,6 +85,8 @@ public partial class FirstRunWindow : Window
             _ => "Each port gets its own folder here, with your game files linked in.",
         };
 
+        if (step == 0)
+            NextButton.IsEnabled = true;
         if (step == 1)
         {
             _ = RefreshGameStateAsync();

@@ -161,7 +161,9 @@ public partial class MainWindow : Window
         if (_busy || _running) return;
         // The queue is a snapshot taken once. Ports added or installed after this point are not
         // reconsidered.
-        var queue = _rows.Where(r => !ViceLauncher.Services.PortStore.PortExists(_settings, r.Effort.Id)).ToList();
+        // Ports that the primary button sends to their page (no readable recipe, or a manual
+        // source) are left out.
+        var queue = _rows.Where(r => !ViceLauncher.Services.PortStore.PortExists(_settings, r.Effort.Id) && Installable(r.Effort.Id)).ToList();
         if (queue.Count == 0)
         {
             StatusText.Text = "Every port in the list is installed.";
@@ -183,6 +185,16 @@ public partial class MainWindow : Window
             await InstallAsync();
         }
         StatusText.Text = "Install queue finished.";
+    }
+
+    private static bool Installable(string id)
+    {
+        try
+        {
+            return ViceLauncher.Services.RecipeStore.HasRecipe(id)
+                && !string.Equals(ViceLauncher.Services.RecipeStore.Load(id).Source.Type, "manual", StringComparison.OrdinalIgnoreCase);
+        }
+        catch { return false; }
     }
 
     private void ShaderPrepStart()

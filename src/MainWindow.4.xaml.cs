@@ -62,6 +62,9 @@ public partial class MainWindow : System.Windows.Window
                 // the filter loop.
                 var state = PortStore.LoadState(_settings, row.Effort.Id);
                 var recipe = RecipeStore.Load(row.Effort.Id);
+                // The user's repository link from Tools wins, as in LoadPort.
+                if (_settings.RepoOverrides.TryGetValue(row.Effort.Id, out var alt) && !string.IsNullOrWhiteSpace(alt))
+                    recipe.Repo = alt;
                 if (string.IsNullOrWhiteSpace(recipe.Repo))
                 {
                     // The counters change only inside dispatcher calls. The concurrent tasks
@@ -471,9 +474,12 @@ public partial class MainWindow : System.Windows.Window
         // Executables whose file name contains any of these fragments are skipped, matched
         // case-insensitively.
         string[] noise = { "unins", "vcredist", "vc_redist", "unitycrash", "crashreport", "dxsetup", "dotnet" };
+        // The game's own files linked under game/ are never the port's program.
+        var game = PathService.GameDir(_settings, effort.Id) + System.IO.Path.DirectorySeparatorChar;
         // The highest ScoreExecutable wins, and ties go to the larger file. Returns null when the
         // folder is missing or no executable is left.
         return Directory.EnumerateFiles(dir, "*.exe", SearchOption.AllDirectories)
+            .Where(f => !f.StartsWith(game, StringComparison.OrdinalIgnoreCase))
             .Where(f => !noise.Any(n => System.IO.Path.GetFileName(f).Contains(n, StringComparison.OrdinalIgnoreCase)))
             .Select(f => new FileInfo(f))
             .OrderByDescending(f => ScoreExecutable(f.Name))
@@ -549,7 +555,7 @@ public partial class MainWindow : System.Windows.Window
                     ? "This is the port, not the launcher"
                     : "A dependency is missing, not a launcher bug",
                 text => SaveFailureDiagnostics(effort, text),
-                ErrorReporter.PortCrashUrl(effort, attempt.ExitCode, attempt.Output, _settings, _rig))
+                string.IsNullOrWhiteSpace(effort.Repo) ? null : ErrorReporter.PortCrashUrl(effort, attempt.ExitCode, attempt.Output, _settings, _rig))
             { Owner = this };
             window.ShowDialog();
         }
@@ -579,7 +585,7 @@ public partial class MainWindow : System.Windows.Window
         }
 
         // Null when the port's folder cannot be found.
-        var folder = VcRuntime.TargetFolder(_settings, effort.Id, _state);
+        var folder = VcRuntime.TargetFolder(_settings, effort.Id, PortStore.LoadState(_settings, effort.Id));
         if (folder == null)
         {
             var wanted = PathService.PortDir(_settings, effort.Id);

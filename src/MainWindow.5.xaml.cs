@@ -342,6 +342,7 @@ public partial class MainWindow
     {
         try
         {
+            var hails = _settings.HailsSources;
             new SettingsWindow(_settings, _rig, _scan, ApplyGameFolder, ApplyPortsFolder)
             {
                 Owner = this,
@@ -353,6 +354,9 @@ public partial class MainWindow
             // Saved after the dialog closes, so changes made inside it persist even if it did not
             // save them.
             PortStore.SaveSettings(_settings);
+            // The source toggles show the dialog's choice; the list reloads when it changed.
+            ApplySources();
+            if (_settings.HailsSources != hails) LoadPortsAsync(true, false);
             ApplyCheckTimer();
             UpdateCheckText();
             if (_effort is not null) BuildDetail();

@@ -70,14 +70,12 @@ public partial class MainWindow : Window
 
         var preset = PortTools.ActivePreset(_settings, recipe, effort.Id);
         if (preset != null)
-        {
             AppendLog("Preset: " + preset.Name);
-            var extra = PortTools.LaunchArgs(_settings, recipe, effort.Id);
-            // A single space separates the base args and the preset extras. Empty base args take
-            // the extras alone, with no leading space.
-            if (extra.Length > 0)
-                args = args.Length > 0 ? args + " " + extra : extra;
-        }
+        var extra = PortTools.LaunchArgs(_settings, recipe, effort.Id);
+        // A single space separates the base args and the extras (the preset's, or the user's own
+        // with no active preset). Empty base args take the extras alone, with no leading space.
+        if (extra.Length > 0)
+            args = args.Length > 0 ? args + " " + extra : extra;
 
         // PrepareLaunch and FinishLaunch run on pool threads, so their log lines are marshalled
         // onto the UI thread.

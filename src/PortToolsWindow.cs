@@ -338,6 +338,7 @@ public partial class PortToolsWindow : Window
             if (string.IsNullOrWhiteSpace(_recipe.Homepage))
                 _recipe.Homepage = _recipe.WebUrl;
         }
+        else _recipe.Repo = RecipeStore.Load(_effort.Id).Repo;
         StatusText.Text = value.Length == 0
             ? "Using the shipped repository link."
             : "Repository link changed; the next install clones it.";
