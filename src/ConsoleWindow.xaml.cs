@@ -146,7 +146,7 @@ public partial class ConsoleWindow : Window
         _gpuChart.Add(metrics.GpuPercent);
         var vram = metrics.VramTotalGb > 0 ? metrics.VramTotalGb : 0;
         _vramValue.Text = vram > 0 ? $"{metrics.VramUsedGb:0.0} / {vram:0} GB · {metrics.VramUsedGb * 100 / vram:0}%" : $"{metrics.VramUsedGb:0.0} GB";
-        _vramChart.Add(vram > 0 ? metrics.VramUsedGb * 100 / vram : metrics.VramUsedGb);
+        _vramChart.Add(vram > 0 ? metrics.VramUsedGb * 100 / vram : 0);
         UpdateElapsed();
     }
 

@@ -16,6 +16,7 @@ public partial class FirstRunWindow : Window
     private int _scanSeq;
     private string _gameFolder = "";
     private string _portsFolder = "";
+    private string _suggestedPorts = "";
 
     // Debounces typing: scanning once per keystroke on a large tree
     // would queue dozens of scans; this runs the one that matches the
@@ -62,6 +63,9 @@ public partial class FirstRunWindow : Window
     private void ShowStep(int step)
     {
         _step = step;
+        // A game-folder scan still running is dropped, so its result cannot set Next on another
+        // step; step 1 scans again below.
+        _scanSeq++;
         WelcomePanel.Visibility = step == 0 ? Visibility.Visible : Visibility.Collapsed;
         GamePanel.Visibility = step == 1 ? Visibility.Visible : Visibility.Collapsed;
         PortsPanel.Visibility = step == 2 ? Visibility.Visible : Visibility.Collapsed;
@@ -93,10 +97,11 @@ public partial class FirstRunWindow : Window
         }
         if (step == 2)
         {
-            // Suggest the default workspace for the chosen game folder.
-            if (string.IsNullOrWhiteSpace(_portsFolder) || !PortsPathBox.IsFocused)
+            // Suggest the default workspace for the chosen game folder, unless the user picked
+            // or typed another one.
+            if (string.IsNullOrWhiteSpace(_portsFolder) || _portsFolder == _suggestedPorts)
             {
-                _portsFolder = SuggestPortsFolder();
+                _portsFolder = _suggestedPorts = SuggestPortsFolder();
                 PortsPathBox.Text = _portsFolder;
             }
             // Called even after setting Text, because assigning the text already in the box raises
@@ -179,6 +184,8 @@ public partial class FirstRunWindow : Window
 
     private async Task RefreshGameStateAsync()
     {
+        // A debounce or search that ends on another step leaves Next alone; step 1 scans again.
+        if (_step != 1) return;
         var folder = _gameFolder;
         // Incremented before the early returns too, so a slow scan for older text is dropped even
         // when the box has since been cleared or now names a missing folder.

@@ -205,7 +205,8 @@ public partial class MainWindow : System.Windows.Window
         }
         catch
         {
-            _appChecked = true;
+            // Nothing was learned, so the summary says nothing about the app.
+            _appChecked = false;
             DebugLog.Write("updates", "app: could not check");
             UpdateSummary();
         }
@@ -455,7 +456,8 @@ public partial class MainWindow : System.Windows.Window
             if (!warnedAboutInput && i >= 30)
             {
                 warnedAboutInput = true;
-                var tail = _log.Length > 600 ? _log.ToString(_log.Length - 600, 600) : _log.ToString();
+                // Read on the UI thread, which is the one appending to the log.
+                var tail = await Dispatcher.InvokeAsync(() => _log.Length > 600 ? _log.ToString(_log.Length - 600, 600) : _log.ToString());
                 if (Regex.IsMatch(tail, @"\[[Yy]/[Nn]\]|\([yYnN]/[yYnN]\)|press any key|continue\?", RegexOptions.IgnoreCase))
                     await Dispatcher.InvokeAsync(() =>
                     {

@@ -492,6 +492,7 @@ public sealed class PortRow : INotifyPropertyChanged
         OnPropertyChanged(nameof(UpdateLabel));
             OnPropertyChanged(nameof(NeedsUpdate));
         OnPropertyChanged(nameof(VersionLine));
+        OnPropertyChanged(nameof(VersionDetail));
         OnPropertyChanged(nameof(VersionShort));
         OnPropertyChanged(nameof(VersionText));
         OnPropertyChanged(nameof(DotBrush));
@@ -510,6 +511,7 @@ public sealed class PortRow : INotifyPropertyChanged
         OnPropertyChanged(nameof(UpdateLabel));
             OnPropertyChanged(nameof(NeedsUpdate));
         OnPropertyChanged(nameof(VersionLine));
+        OnPropertyChanged(nameof(VersionDetail));
         OnPropertyChanged(nameof(VersionShort));
         OnPropertyChanged(nameof(VersionText));
         OnPropertyChanged(nameof(DotBrush));
@@ -528,6 +530,7 @@ public sealed class PortRow : INotifyPropertyChanged
         OnPropertyChanged(nameof(UpdateLabel));
             OnPropertyChanged(nameof(NeedsUpdate));
         OnPropertyChanged(nameof(VersionLine));
+        OnPropertyChanged(nameof(VersionDetail));
         OnPropertyChanged(nameof(VersionShort));
         OnPropertyChanged(nameof(VersionText));
         OnPropertyChanged(nameof(DotBrush));

@@ -105,7 +105,7 @@ public partial class PortToolsWindow : Window
             // the port runs; the shader button is disabled through UpdateShaderState instead.
             foreach (Control control in new Control[]
                      {
-                         PresetBox, PresetNameBox, EnvBox, SharedSaves, LogBox, ShaderExeBox,
+                         PresetBox, PresetNameBox, EnvBox, PresetArgsBox, SharedSaves, LogBox, ShaderExeBox,
                          ShaderArgsBox, SavePresetBtn, DeletePresetBtn, ExportBtn, ImportZipBtn,
                          ImportFolderBtn, SaveShaderBtn, RepairBtn, PauseButton, StopButton
                      })
@@ -172,7 +172,7 @@ public partial class PortToolsWindow : Window
             _loading = true;
             PresetBox.ItemsSource = null;
             PresetBox.ItemsSource = _presetNames;
-            PresetBox.SelectedItem = name;
+            PresetBox.SelectedItem = _presetNames.First(n => n.Equals(name, StringComparison.OrdinalIgnoreCase));
             _loading = false;
             PresetNameBox.Text = "";
         }

@@ -19,6 +19,7 @@ public partial class SettingsWindow : Window
     private readonly Action<string> _setPortsFolder;
     private Rig _rig;
     private GameFolderScan? _scan;
+    private string? _scanFolder;
     /// <summary>
     /// Stays false while the constructor fills the controls. Setting IsChecked or SelectedIndex
     /// there raises the change handlers, and without this flag each of them would save settings
@@ -229,10 +230,14 @@ public partial class SettingsWindow : Window
         // The old result is dropped so it can't describe the new folder. The folder is handed over
         // before the scan, so it is saved even if the scan is slow.
         _scan = null;
+        _scanFolder = folder;
         ScanText.Text = "Counting game files…";
         // Counting runs on the thread pool to keep the window responsive. The code after the await
         // resumes on the UI thread.
-        _scan = await Task.Run(() => SystemInfo.Scan(folder));
+        var scan = await Task.Run(() => SystemInfo.Scan(folder));
+        // A folder picked since then has its own scan, and only that one may describe it.
+        if (_scanFolder != folder) return;
+        _scan = scan;
         RefreshFolders();
     }
 

@@ -111,8 +111,12 @@ public static class BoardClient
             // _sent is stamped before the send, so a beat that fails or times out still waits a
             // full interval before the next try. The 15-second timer is only the polling grain: a
             // playing beat goes out about every 60 to 75 seconds.
-            if (DateTime.UtcNow - _sent < interval) return;
-            _sent = DateTime.UtcNow;
+            lock (Gate)
+            {
+                if (DateTime.UtcNow - _sent < interval) return;
+                // Read again with the stamp, so a SetPlaying since the read above is what goes out.
+                _sent = DateTime.UtcNow; port = _portId; name = _portName; gpu = _portGpu;
+            }
             await SendAsync(s, port, name, gpu, CancellationToken.None);
         }
         catch (Exception ex)
@@ -256,7 +260,8 @@ public static class BoardClient
             return doc.RootElement.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String
                 ? e.GetString() : null;
         }
-        catch (JsonException) { return null; }
+        // A body that is JSON but not an object throws InvalidOperationException.
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException) { return null; }
     }
 
     static DateTime? NextAllowed(string text)
@@ -270,7 +275,8 @@ public static class BoardClient
                 && d.TryGetInt64(out var unix))
                 return DateTimeOffset.FromUnixTimeSeconds(unix).UtcDateTime;
         }
-        catch (JsonException) { }
+        // Not an object, or a next_allowed that is not a number, throws InvalidOperationException.
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException) { }
         return null;
     }
 

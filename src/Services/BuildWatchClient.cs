@@ -127,10 +127,10 @@ public static class BuildWatchClient
             if (p.TryGetProperty("metrics", out var m) && m.ValueKind == JsonValueKind.Object)
             {
                 e.Fps = Percent(Str(m, "fps"));
-                // Percent("97.3%") is 97.3, stored here as 0.973; Fps stays unscaled.
-                e.Story = Percent(Str(m, "story")) / 100.0;
-                e.Render = Percent(Str(m, "graphics")) / 100.0;
-                e.Stability = Percent(Str(m, "stability")) / 100.0;
+                // Fraction("97.3%") and Fraction("0.973") are both stored as 0.973; Fps stays unscaled.
+                e.Story = Fraction(Str(m, "story"));
+                e.Render = Fraction(Str(m, "graphics"));
+                e.Stability = Fraction(Str(m, "stability"));
             }
 
             // Pros and cons are the contributor's own words, so they are tidied.
@@ -184,6 +184,9 @@ public static class BuildWatchClient
         var digits = new string(text.Where(c => char.IsDigit(c) || c == '.').ToArray());
         return double.TryParse(digits, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
     }
+
+    // A percentage is scaled to a fraction; a plain fraction is kept as it is.
+    static double Fraction(string text) => text.Contains('%') ? Percent(text) / 100.0 : Percent(text);
 
     static string[] Strings(JsonElement e, string name)
     {

@@ -52,7 +52,9 @@ namespace ViceLauncher.Services
                 // minutes ago", and 45.7 minutes reads "45 minutes ago".
                 return minutes < 90
                     ? "The same failure happened " + Math.Max(1, (int)minutes) + " minutes ago."
-                    : "The same failure happened earlier today.";
+                    : previous.At.ToLocalTime().Date == DateTime.Today
+                        ? "The same failure happened earlier today."
+                        : "The same failure happened on " + previous.At.ToLocalTime().ToString("dddd d MMMM") + ".";
             }
         }
 

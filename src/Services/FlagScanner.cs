@@ -54,7 +54,7 @@ namespace ViceLauncher.Services
                 foreach (Match m in FlagRx.Matches(line))
                 {
                     string key = m.Value;
-                    if (Ignored.Contains(key) || !seen.Add(key)) continue;
+                    if (Ignored.Contains(key) || seen.Contains(key)) continue;
                     // At most 16 flags are kept. The break leaves only this line's loop, and every
                     // later match breaks again at once.
                     if (result.Count >= 16) break;
@@ -64,6 +64,9 @@ namespace ViceLauncher.Services
                     // Only markdown prefixes may come before the flag: "- `--fullscreen`
                     // starts..." passes, "Run with --fullscreen" does not.
                     if (!Regex.IsMatch(before, @"^[\s\|\-\*`#>\(\[]*$")) continue;
+                    // Marked seen only once it is kept, so a mention in passing leaves room for the
+                    // flag's own entry further on.
+                    seen.Add(key);
 
                     var after = line[(m.Index + m.Length)..];
                     result.Add(new FlagOption

@@ -167,8 +167,7 @@ public static class PortTools
         try
         {
             var shared = SharedSavesDir(s);
-            var dir = Path.GetFullPath(Path.Combine(PathService.PortDir(s, id),
-                string.IsNullOrWhiteSpace(recipe.Saves) ? Path.Combine("game", "Saves") : recipe.Saves));
+            var dir = SaveDir(s, id, recipe);
             if (!Directory.Exists(shared)) return;
             CopyNewer(shared, dir);
             log("Shared saves copied in.");
@@ -185,8 +184,7 @@ public static class PortTools
         try
         {
             var shared = SharedSavesDir(s);
-            var dir = Path.GetFullPath(Path.Combine(PathService.PortDir(s, id),
-                string.IsNullOrWhiteSpace(recipe.Saves) ? Path.Combine("game", "Saves") : recipe.Saves));
+            var dir = SaveDir(s, id, recipe);
             if (!Directory.Exists(dir)) return;
             CopyNewer(dir, shared);
             log("Shared saves updated.");
@@ -296,9 +294,12 @@ public static class PortTools
             backup = ExportSaves(s, id, recipe);
 
         // This check must run before clearing, because clearing the save folder would also destroy
-        // the source. Trailing separators are trimmed so "...\Saves\" equals "...\Saves".
-        if (Path.GetFullPath(source).TrimEnd('\\').Equals(Path.GetFullPath(dir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException("That is the save folder itself.");
+        // the source, whether it is the folder itself or anything inside it. Trailing separators
+        // are trimmed so "...\Saves\" equals "...\Saves".
+        var live = Path.GetFullPath(dir).TrimEnd('\\');
+        if (Path.GetFullPath(source).TrimEnd('\\').Equals(live, StringComparison.OrdinalIgnoreCase)
+            || Path.GetFullPath(source).StartsWith(live + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException("That is the save folder itself or inside it.");
 
         Directory.CreateDirectory(dir);
         foreach (var entry in Directory.GetFileSystemEntries(dir))

@@ -102,7 +102,9 @@ public sealed class Runner
             if (p is null) return null;
             try { p.StandardInput.Close(); } catch { }
             // Output is read at the end rather than awaited line by line - nothing here streams.
-            var outText = (p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd()).Trim();
+            // Standard error is drained alongside, so a tool that fills it cannot block both sides.
+            var errText = p.StandardError.ReadToEndAsync();
+            var outText = (p.StandardOutput.ReadToEnd() + errText.Result).Trim();
             // Waits at most 15 seconds. A process still running then gives null, as does any
             // non-zero exit.
             p.WaitForExit(15_000);

@@ -28,9 +28,10 @@ public static class StarCounts
         {
             if (!File.Exists(CachePath)) return new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
             // A file holding JSON null gives an empty cache. A corrupt file lands in the catch.
-            return JsonSerializer.Deserialize<Dictionary<string, Entry>>(File.ReadAllText(CachePath),
+            // Copied into a dictionary that ignores case, as the empty ones here do.
+            return new Dictionary<string, Entry>(JsonSerializer.Deserialize<Dictionary<string, Entry>>(File.ReadAllText(CachePath),
                        new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
-                   ?? new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
+                   ?? new Dictionary<string, Entry>(), StringComparer.OrdinalIgnoreCase);
         }
         catch { return new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase); }
     }

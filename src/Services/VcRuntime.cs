@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using ViceLauncher.Model;
 
@@ -149,13 +150,14 @@ public static class VcRuntime
     }
 
     /// <summary>
-    /// Returns false for an unsigned file or any error. To pass, the chain must build and the
-    /// subject must contain Microsoft.
+    /// Returns false for an unsigned file or any error. To pass, Windows must find the file's
+    /// signature valid for its content, the chain must build and the subject must contain Microsoft.
     /// </summary>
     public static bool IsSignedByMicrosoft(string path)
     {
         try
         {
+            if (!SignatureMatchesFile(path)) return false;
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             using var chain = new X509Chain();
             // Revocation is not queried, and an expired certificate does not stop the chain from
@@ -166,5 +168,44 @@ public static class VcRuntime
             return (cert.Subject ?? "").Contains("Microsoft", StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
+    }
+
+    // WinVerifyTrust checks the Authenticode signature against the file's own bytes, which the
+    // embedded certificate alone does not. No UI, no revocation query, as above.
+    static bool SignatureMatchesFile(string path)
+    {
+        var name = Marshal.StringToHGlobalUni(path);
+        var file = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+        try
+        {
+            Marshal.StructureToPtr(new WinTrustFileInfo { Size = Marshal.SizeOf<WinTrustFileInfo>(), FilePath = name }, file, false);
+            var data = new WinTrustData { Size = Marshal.SizeOf<WinTrustData>(), UiChoice = 2, UnionChoice = 1, File = file };
+            var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(file);
+            Marshal.FreeHGlobal(name);
+        }
+    }
+
+    [DllImport("wintrust.dll")]
+    static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct WinTrustFileInfo { public int Size; public IntPtr FilePath, FileHandle, KnownSubject; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct WinTrustData
+    {
+        public int Size;
+        public IntPtr PolicyCallbackData, SipClientData;
+        public int UiChoice, RevocationChecks, UnionChoice;
+        public IntPtr File;
+        public int StateAction;
+        public IntPtr StateData, UrlReference;
+        public int ProvFlags, UiContext;
+        public IntPtr SignatureSettings;
     }
 }

@@ -1,3 +1,4 @@
+using System.Net;
 using BoardStub;
 using ViceLauncher.Services;
 
@@ -56,5 +57,19 @@ public class BoardTests
         var offline = await BoardClient.ReviewAsync(s, review);
         Assert.False(offline.Ok);
         Assert.Contains("nothing was sent", offline.Message);
+
+        // A board that takes the review but names no next time: the review still counts as sent.
+        using var taking = new HttpListener();
+        taking.Prefixes.Add(board.Url + "/");
+        taking.Start();
+        _ = Task.Run(async () =>
+        {
+            var ctx = await taking.GetContextAsync();
+            ctx.Response.OutputStream.Write("{\"next_allowed\":null}"u8);
+            ctx.Response.Close();
+        });
+        var taken = await BoardClient.ReviewAsync(s, review);
+        Assert.True(taken.Ok, taken.Message);
+        Assert.Null(taken.NextAllowed);
     }
 }

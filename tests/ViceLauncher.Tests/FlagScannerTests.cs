@@ -15,9 +15,11 @@ public class FlagScannerTests
             "--fsr-quality        tested upscaler profile\n" +
             "--console <profile>  series-x or another profile\n" +
             "Run with --later in a sentence\n" +
+            "--later              starts later\n" +
             "Build with `cargo build --release --features diagnostics`.");
         var keys = found.Select(f => f.Key).ToList();
-        Assert.Equal(new[] { "--rt", "--no-rt", "--fsr-quality", "--console" }, keys);
+        Assert.Equal(new[] { "--rt", "--no-rt", "--fsr-quality", "--console", "--later" }, keys);
+        Assert.Equal("starts later", found.Single(f => f.Key == "--later").Desc);
         Assert.Equal(FlagKind.Value, found.Single(f => f.Key == "--console").Kind);
         Assert.Equal(FlagKind.Switch, found.Single(f => f.Key == "--rt").Kind);
         Assert.Contains("ray tracing", found.Single(f => f.Key == "--rt").Desc);

@@ -190,6 +190,11 @@ public class InstallEngineTests
 
         var empty = SetupCheck.Run(TestEnv.Settings(TestEnv.Temp("empty")));
         Assert.Equal(("No GTA VI executable in it.", "The folder is empty."), (empty[0].Detail, empty[1].Detail));
+
+        // A tool that fills its error pipe before it closes its output is still read to the end.
+        var chatty = Task.Run(() => Runner.RunCapture("/bin/sh", TestEnv.Temp("run"), "-c \"printf %0200000d 0 >&2; echo done\""));
+        Assert.True(chatty.Wait(TimeSpan.FromSeconds(20)));
+        Assert.Equal("done\n" + new string('0', 200_000), chatty.Result);
     }
 
     static string Sha(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));

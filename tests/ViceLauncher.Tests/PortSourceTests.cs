@@ -49,7 +49,7 @@ public class PortSourceTests
     {
         var ports = BuildWatchClient.Parse("""
             window.BOARD = {"projects":[
-             {"name":"Quiet Port","url":"https://example.org/q","vendor":"Intel","metrics":{"fps":"12"}},
+             {"name":"Quiet Port","url":"https://example.org/q","vendor":"Intel","metrics":{"fps":"12","story":"0.412"}},
              {"name":"Vice: Port!","url":"https://github.com/portdev/Vice-Port/tree/main","vendor":"NVIDIA","score":81.5,"verified":true,
               "desc":"d","status":"alpha","metrics":{"fps":"31.5","story":"97.3%","graphics":"40%","stability":"80%"},
               "pros":["runs damn well",""],"cons":["crap menus","bullshit loader","fucking slow","scrap stays"]},
@@ -66,7 +66,7 @@ public class PortSourceTests
         Assert.Equal(new[] { "rubbish menus", "nonsense loader", "mess slow", "scrap stays" }, p.Blockers);
         // No score of its own: no GitHub repo, no vendor, and a place from the ladder.
         var q = ports[1];
-        Assert.Equal(("", 0), (q.Repo, q.Gpu.Length));
+        Assert.Equal(("", 0, 0.412), (q.Repo, q.Gpu.Length, q.Story));
         Assert.Equal(Score.Percent(q), q.Percent);
         Assert.True(q.Percent > 0);
     }

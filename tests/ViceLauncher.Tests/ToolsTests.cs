@@ -113,6 +113,9 @@ public class ToolsTests
         Assert.Equal("three", File.ReadAllText(Path.Combine(saves, "slot3.sav")));
 
         Assert.Throws<InvalidOperationException>(() => PortTools.ImportSaves(s, "vice", recipe, saves, Log.Add));
+        // A folder inside the save folder would be cleared before it is read.
+        Write(Path.Combine(saves, "old", "slot4.sav"), "four");
+        Assert.Throws<InvalidOperationException>(() => PortTools.ImportSaves(s, "vice", recipe, Path.Combine(saves, "old"), Log.Add));
         Assert.True(File.Exists(Path.Combine(saves, "slot3.sav")));
     }
 
@@ -142,6 +145,12 @@ public class ToolsTests
         PortTools.PushSharedSaves(s, "b", recipe, Log.Add);
         PortTools.PullSharedSaves(s, "a", recipe, Log.Add);
         Assert.Equal(("b1", "a2"), (File.ReadAllText(Path.Combine(a, "slot1.sav")), File.ReadAllText(Path.Combine(a, "slot2.sav"))));
+
+        // A save path that climbs out of the port folder is pulled into game/Saves, as SaveDir gives it.
+        var escaping = new Recipe { Saves = Path.Combine("..", "escaped") };
+        PortTools.PullSharedSaves(s, "c", escaping, Log.Add);
+        Assert.True(File.Exists(Path.Combine(PortTools.SaveDir(s, "c", escaping), "slot1.sav")));
+        Assert.False(Directory.Exists(Path.Combine(PathService.Workspace(s), "escaped")));
     }
 
     [Fact]
