@@ -297,8 +297,9 @@ public static class PortTools
         // the source, whether it is the folder itself or anything inside it. Trailing separators
         // are trimmed so "...\Saves\" equals "...\Saves".
         var live = Path.GetFullPath(dir).TrimEnd('\\');
-        if (Path.GetFullPath(source).TrimEnd('\\').Equals(live, StringComparison.OrdinalIgnoreCase)
-            || Path.GetFullPath(source).StartsWith(live + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        var picked = Path.GetFullPath(source).TrimEnd('\\');
+        if (picked.Equals(live, StringComparison.OrdinalIgnoreCase)
+            || picked.StartsWith(live + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("That is the save folder itself or inside it.");
 
         Directory.CreateDirectory(dir);
