@@ -1,116 +1,171 @@
-using System.Net;
-using System.Net.Http;
+using System;
 using System.Text.Json;
+using ViceLauncher.Model;
 
 namespace ViceLauncher.Services;
 
-public sealed record UpdateStatus(
-    bool Available,
-    string InstalledRef,
-    string LatestRef,
-    string Url,
-    string VersionLine,
-    string VersionDetail);
-
 /// <summary>
-/// Small GitHub JSON client. Honours unauthenticated rate limits (60/h) via
-/// If-None-Match conditional requests.
+/// Checks an installed port for a newer commit or release. The latest ref
+/// is read from the git remote itself, or from GitHub when a repo is known,
+/// then compared with what is installed. A port whose ref cannot be read is
+/// simply skipped — the app never makes up an update.
 /// </summary>
-public static class GitHubApi
+public static class UpdateChecker
 {
-    private static readonly HttpClient Http = CreateClient();
     /// <summary>
-    /// Holds the ETag and body per URL, ignoring case, for the life of the process. Entries are
-    /// only replaced, never removed.
+    /// Returns null instead of throwing. That covers a port that is not installed, a blank repo, a
+    /// ref that cannot be read, and any failed step, cancellation included, since the catch below
+    /// takes every exception.
     /// </summary>
-    private static readonly Dictionary<string, (string ETag, string Body)> Cache = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly object Gate = new();
-
-    public static bool RateLimited { get; private set; }
-    public static DateTime? ResetAt { get; private set; }
-
-    public static async Task<string?> GetAsync(string url, CancellationToken ct)
+    public static async Task<UpdateStatus?> CheckAsync(Effort effort, Recipe recipe,
+        PortState state, string portDir, CancellationToken ct)
     {
-        string? etag = null;
-        string? cached = null;
-        lock (Gate)
-        {
-            // The entry is copied under the lock. The request runs outside it, so concurrent calls
-            // don't wait on the network.
-            if (Cache.TryGetValue(url, out var entry))
-            {
-                etag = entry.ETag;
-                cached = entry.Body;
-            }
-        }
+        // A port counts as installed when it is ready or can launch. A blank Repo skips the check
+        // even for a URL recipe.
+        if ((!state.IsReady && !state.CanLaunch) || string.IsNullOrWhiteSpace(recipe.Repo)) return null;
 
         try
         {
-            using HttpRequestMessage request = new(HttpMethod.Get, url);
-            if (!string.IsNullOrEmpty(etag))
-                request.Headers.TryAddWithoutValidation("If-None-Match", etag);
-
-            using HttpResponseMessage response = await Http.SendAsync(request, ct);
-
-            // A 304 with no cached body falls into the failure branch and returns null without
-            // flagging a rate limit.
-            if (response.StatusCode == HttpStatusCode.NotModified && cached != null)
+            // A release recipe is checked against the releases API, and a
+            // release is available exactly when the tag differs from what
+            // is installed.
+            if (recipe.Source.Type == "release")
             {
-                RateLimited = false;
-                return cached;
-            }
-
-            if (!response.IsSuccessStatusCode)
-            {
-                // 401, 403 and 429 are all treated as rate limiting.
-                RateLimited = response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.TooManyRequests
-                    || response.StatusCode == HttpStatusCode.Unauthorized;
-                // ResetAt changes only when the header parses, so an earlier value can remain. The
-                // header holds Unix seconds, converted to local time.
-                if (RateLimited
-                    && response.Headers.TryGetValues("X-RateLimit-Reset", out var resetVals)
-                    && long.TryParse(resetVals.FirstOrDefault(), out long unix))
+                var rel = await GitHubApi.GetAsync(
+                    $"https://api.github.com/repos/{recipe.Repo}/releases/latest", ct);
+                if (rel is null) return null;
+                using var d = JsonDocument.Parse(rel);
+                var r0 = d.RootElement;
+                string tag = r0.TryGetProperty("tag_name", out var tg)
+                    ? tg.GetString() ?? "" : "";
+                if (tag.Length == 0) return null;
+                DateTime? rpub = r0.TryGetProperty("published_at", out var pa)
+                         && DateTime.TryParse(pa.GetString(), out var dtp) ? dtp : null;
+                var have0 = state.InstalledRef;
+                // With no recorded tag this falls back on time. A port that was never stamped gets
+                // an update; otherwise the release must be newer than five minutes before the
+                // install. Installed at 12:00, a release from 11:57 counts as newer and one from
+                // 11:54 does not. Tags compare case-insensitively.
+                bool avail0 = have0 is null
+                    ? (!state.InstalledAt.HasValue || (rpub.HasValue &&
+                       rpub.Value.ToUniversalTime() > state.InstalledAt.Value.ToUniversalTime().AddMinutes(-5)))
+                    : !string.Equals(tag, have0, StringComparison.OrdinalIgnoreCase);
+                var h0 = have0 ?? "an older release";
+                var t0 = rpub.HasValue switch
                 {
-                    ResetAt = DateTimeOffset.FromUnixTimeSeconds(unix).ToLocalTime().DateTime;
-                }
-                return null;
+                    true => $"{tag} · {Relative(rpub)}",
+                    _ => tag
+                };
+                return new UpdateStatus(avail0, have0, tag,
+                    $"https://github.com/{recipe.Repo}/releases",
+                    avail0 ? $"{h0} → {tag}" : $"{tag} · up to date",
+                    avail0 ? $"installed {h0} · latest {t0} · update available"
+                           : $"installed {h0} · latest {t0} · up to date");
             }
 
-            string body = await response.Content.ReadAsStringAsync(ct);
-            string? newEtag = response.Headers.ETag?.Tag;
-            // Responses without an ETag aren't cached, so later requests for that URL go out
-            // unconditionally.
-            if (!string.IsNullOrEmpty(newEtag))
+            string? latest;
+
+            if (recipe.IsUrl)
             {
-                lock (Gate) { Cache[url] = (newEtag, body); }
+                var ok = await Task.Run(() =>
+                    Runner.RunCapture("git", portDir, $"ls-remote {recipe.CloneUrl} {recipe.Branch}"), ct);
+                // ls-remote prints lines of hash, tab, ref, and the hash from the first non-empty
+                // line is taken. No output leaves latest null, which the check after this branch
+                // turns into null.
+                latest = ok?
+                    .Split('\n').Select(l => l.Split('\t')[0].Trim())
+                    .FirstOrDefault(s => s.Length > 0);
+            }
+            else
+            {
+                var body = await GitHubApi.GetAsync(
+                    $"https://api.github.com/repos/{recipe.Repo}/commits/{recipe.Branch}", ct);
+                if (body is null) return null;
+                using var doc = JsonDocument.Parse(body);
+                var root = doc.RootElement;
+                latest = root.TryGetProperty("sha", out var sha) ? sha.GetString() ?? "" : "";
+                if (latest.Length == 0) return null;
+
+                DateTime? pub = null;
+                if (root.TryGetProperty("commit", out var commit))
+                {
+                    // The committer date is the one shown, not the author date. A missing or
+                    // unparsable date only drops the relative age.
+                    if (commit.TryGetProperty("committer", out var committer) &&
+                        committer.TryGetProperty("date", out var dateEl) &&
+                        DateTime.TryParse(dateEl.GetString(), out var dt))
+                        pub = dt;
+                }
+
+                var have = state.InstalledRef;
+                if (string.IsNullOrWhiteSpace(have))
+                {
+                    // No ref was recorded, so the hash is read from the
+                    // game folder's own checkout.
+                    var appDir = System.IO.Path.Combine(portDir, "app");
+                    have = await Task.Run(() => Runner.RunCapture("git", appDir, "rev-parse HEAD"), ct);
+                }
+                if (string.IsNullOrWhiteSpace(have)) return null;
+                // Hashes match when either is a prefix of the other, so a stored seven-character
+                // ref equals the forty-character hash it starts.
+                bool avail = !latest.StartsWith(have, StringComparison.OrdinalIgnoreCase)
+                          && !have.StartsWith(latest, StringComparison.OrdinalIgnoreCase);
+                var had = Short(have);
+                var lat = Short(latest);
+                var latShort = pub.HasValue switch
+                {
+                    true => $"{lat} · {Relative(pub)}",
+                    _ => lat
+                };
+                return new UpdateStatus(avail, have, latest,
+                    $"https://github.com/{recipe.Repo}/commits/{recipe.Branch}",
+                    avail ? $"{had} → {lat}" : $"{had} · up to date",
+                    avail ? $"installed {had} · latest {latShort} · update available"
+                           : $"installed {had} · latest {latShort} · up to date");
             }
 
-            RateLimited = false;
-            return body;
+            // Only the URL route reaches here, because the other two branches always return.
+            if (string.IsNullOrWhiteSpace(latest)) return null;
+            var have2 = state.InstalledRef;
+            if (string.IsNullOrWhiteSpace(have2))
+            {
+                // No ref was recorded, so the hash is read from the
+                // game folder's own checkout.
+                var appDir2 = System.IO.Path.Combine(portDir, "app");
+                have2 = await Task.Run(() => Runner.RunCapture("git", appDir2, "rev-parse HEAD"), ct);
+            }
+            if (string.IsNullOrWhiteSpace(have2)) return null;
+            bool avail2 = !latest.StartsWith(have2, StringComparison.OrdinalIgnoreCase)
+                      && !have2.StartsWith(latest, StringComparison.OrdinalIgnoreCase);
+            var h2 = Short(have2);
+            var l2 = Short(latest);
+            return new UpdateStatus(avail2, have2, latest, recipe.WebUrl,
+                avail2 ? $"{h2} → {l2}" : $"{h2} · up to date",
+                avail2 ? $"installed {h2} · latest {l2} · update available"
+                       : $"installed {h2} · latest {l2} · up to date");
         }
-        catch
-        {
-            // Timeouts, network errors and cancellation all return null and leave RateLimited
-            // unchanged.
-            return null;
-        }
+        catch { return null; }
     }
 
-    private static HttpClient CreateClient()
-    {
-        HttpClient client = new() { Timeout = TimeSpan.FromSeconds(20) };
-        client.DefaultRequestHeaders.UserAgent.ParseAdd("ViceLauncher/1.5");
-        client.DefaultRequestHeaders.Accept.ParseAdd("application/vnd.github+json");
-        return client;
-    }
+    /// <summary>
+    /// Gives the first seven characters. Shorter values come back whole, and null or empty gives
+    /// "unknown".
+    /// </summary>
+    public static string Short(string value) =>
+        string.IsNullOrEmpty(value) ? "unknown" :
+        value.Length <= 7 ? value : value[..7];
 
-    public static string UnavailableMessage()
+    private static string Relative(DateTime? when)
     {
-        // The reset time appears only when a rate limit was seen and the header was readable.
-        if (RateLimited && ResetAt is { } t)
-            return $"Could not check · GitHub allows 60 an hour, resets at {t:HH:mm}";
-        if (RateLimited)
-            return "Could not check · GitHub rate limit reached";
-        return "Could not check just now";
+        if (when is null) return "";
+        var utc = when.Value.ToUniversalTime();
+        var span = DateTime.UtcNow - utc;
+        // Under an hour rounds down to minutes with a floor of 1, so a time just past or in the
+        // future reads "1 min ago". 90 minutes reads "1 h ago".
+        if (span.TotalMinutes < 60) return $"{Math.Max(1, (int)span.TotalMinutes)} min ago";
+        if (span.TotalHours < 24) return $"{(int)span.TotalHours} h ago";
+        if (span.TotalDays < 7) return $"{(int)span.TotalDays} d ago";
+        // A week or older shows the local date, using the current culture's month names.
+        return when.Value.ToLocalTime().ToString("d MMM");
     }
 }
