@@ -31,48 +31,44 @@ public static class UpdateChecker
             // is installed.
             if (recipe.Source.Type == "release")
             {
-                var rel = await GitHubApi.GetAsync(
+                var releaseJson = await GitHubApi.GetAsync(
                     $"https://api.github.com/repos/{recipe.Repo}/releases/latest", ct);
-                if (rel is null) return null;
-                using var d = JsonDocument.Parse(rel);
-                var r0 = d.RootElement;
-                string tag = r0.TryGetProperty("tag_name", out var tg)
-                    ? tg.GetString() ?? "" : "";
+                if (releaseJson is null) return null;
+                using var doc = JsonDocument.Parse(releaseJson);
+                var root = doc.RootElement;
+                string tag = root.TryGetProperty("tag_name", out var tagEl)
+                    ? tagEl.GetString() ?? "" : "";
                 if (tag.Length == 0) return null;
-                DateTime? rpub = r0.TryGetProperty("published_at", out var pa)
-                         && DateTime.TryParse(pa.GetString(), out var dtp) ? dtp : null;
-                var have0 = state.InstalledRef;
+                DateTime? published = root.TryGetProperty("published_at", out var publishedEl)
+                         && DateTime.TryParse(publishedEl.GetString(), out var dt) ? dt : null;
+                var have = state.InstalledRef;
                 // With no recorded tag this falls back on time. A port that was never stamped gets
                 // an update; otherwise the release must be newer than five minutes before the
                 // install. Installed at 12:00, a release from 11:57 counts as newer and one from
                 // 11:54 does not. Tags compare case-insensitively.
-                bool avail0 = have0 is null
-                    ? (!state.InstalledAt.HasValue || (rpub.HasValue &&
-                       rpub.Value.ToUniversalTime() > state.InstalledAt.Value.ToUniversalTime().AddMinutes(-5)))
-                    : !string.Equals(tag, have0, StringComparison.OrdinalIgnoreCase);
-                var h0 = have0 ?? "an older release";
-                var t0 = rpub.HasValue switch
-                {
-                    true => $"{tag} · {Relative(rpub)}",
-                    _ => tag
-                };
-                return new UpdateStatus(avail0, have0, tag,
+                bool avail = have is null
+                    ? (!state.InstalledAt.HasValue || (published.HasValue &&
+                       published.Value.ToUniversalTime() > state.InstalledAt.Value.ToUniversalTime().AddMinutes(-5)))
+                    : !string.Equals(tag, have, StringComparison.OrdinalIgnoreCase);
+                var had = have ?? "an older release";
+                var latestText = published.HasValue ? $"{tag} · {Relative(published)}" : tag;
+                return new UpdateStatus(avail, have, tag,
                     $"https://github.com/{recipe.Repo}/releases",
-                    avail0 ? $"{h0} → {tag}" : $"{tag} · up to date",
-                    avail0 ? $"installed {h0} · latest {t0} · update available"
-                           : $"installed {h0} · latest {t0} · up to date");
+                    avail ? $"{had} → {tag}" : $"{tag} · up to date",
+                    avail ? $"installed {had} · latest {latestText} · update available"
+                           : $"installed {had} · latest {latestText} · up to date");
             }
 
             string? latest;
 
             if (recipe.IsUrl)
             {
-                var ok = await Task.Run(() =>
+                var lsRemote = await Task.Run(() =>
                     Runner.RunCapture("git", portDir, $"ls-remote {recipe.CloneUrl} {recipe.Branch}"), ct);
                 // ls-remote prints lines of hash, tab, ref, and the hash from the first non-empty
                 // line is taken. No output leaves latest null, which the check after this branch
                 // turns into null.
-                latest = ok?
+                latest = lsRemote?
                     .Split('\n').Select(l => l.Split('\t')[0].Trim())
                     .FirstOrDefault(s => s.Length > 0);
             }
@@ -86,7 +82,7 @@ public static class UpdateChecker
                 latest = root.TryGetProperty("sha", out var sha) ? sha.GetString() ?? "" : "";
                 if (latest.Length == 0) return null;
 
-                DateTime? pub = null;
+                DateTime? committed = null;
                 if (root.TryGetProperty("commit", out var commit))
                 {
                     // The committer date is the one shown, not the author date. A missing or
@@ -94,14 +90,14 @@ public static class UpdateChecker
                     if (commit.TryGetProperty("committer", out var committer) &&
                         committer.TryGetProperty("date", out var dateEl) &&
                         DateTime.TryParse(dateEl.GetString(), out var dt))
-                        pub = dt;
+                        committed = dt;
                 }
 
                 var have = state.InstalledRef;
                 if (string.IsNullOrWhiteSpace(have))
                 {
                     // No ref was recorded, so the hash is read from the
-                    // game folder's own checkout.
+                    // port's own checkout in app\.
                     var appDir = System.IO.Path.Combine(portDir, "app");
                     have = await Task.Run(() => Runner.RunCapture("git", appDir, "rev-parse HEAD"), ct);
                 }
@@ -112,37 +108,33 @@ public static class UpdateChecker
                           && !have.StartsWith(latest, StringComparison.OrdinalIgnoreCase);
                 var had = Short(have);
                 var lat = Short(latest);
-                var latShort = pub.HasValue switch
-                {
-                    true => $"{lat} · {Relative(pub)}",
-                    _ => lat
-                };
+                var latestText = committed.HasValue ? $"{lat} · {Relative(committed)}" : lat;
                 return new UpdateStatus(avail, have, latest,
                     $"https://github.com/{recipe.Repo}/commits/{recipe.Branch}",
                     avail ? $"{had} → {lat}" : $"{had} · up to date",
-                    avail ? $"installed {had} · latest {latShort} · update available"
-                           : $"installed {had} · latest {latShort} · up to date");
+                    avail ? $"installed {had} · latest {latestText} · update available"
+                           : $"installed {had} · latest {latestText} · up to date");
             }
 
             // Only the URL route reaches here, because the other two branches always return.
             if (string.IsNullOrWhiteSpace(latest)) return null;
-            var have2 = state.InstalledRef;
-            if (string.IsNullOrWhiteSpace(have2))
+            var installedHash = state.InstalledRef;
+            if (string.IsNullOrWhiteSpace(installedHash))
             {
                 // No ref was recorded, so the hash is read from the
-                // game folder's own checkout.
-                var appDir2 = System.IO.Path.Combine(portDir, "app");
-                have2 = await Task.Run(() => Runner.RunCapture("git", appDir2, "rev-parse HEAD"), ct);
+                // port's own checkout in app\.
+                var appDir = System.IO.Path.Combine(portDir, "app");
+                installedHash = await Task.Run(() => Runner.RunCapture("git", appDir, "rev-parse HEAD"), ct);
             }
-            if (string.IsNullOrWhiteSpace(have2)) return null;
-            bool avail2 = !latest.StartsWith(have2, StringComparison.OrdinalIgnoreCase)
-                      && !have2.StartsWith(latest, StringComparison.OrdinalIgnoreCase);
-            var h2 = Short(have2);
-            var l2 = Short(latest);
-            return new UpdateStatus(avail2, have2, latest, recipe.WebUrl,
-                avail2 ? $"{h2} → {l2}" : $"{h2} · up to date",
-                avail2 ? $"installed {h2} · latest {l2} · update available"
-                       : $"installed {h2} · latest {l2} · up to date");
+            if (string.IsNullOrWhiteSpace(installedHash)) return null;
+            bool available = !latest.StartsWith(installedHash, StringComparison.OrdinalIgnoreCase)
+                      && !installedHash.StartsWith(latest, StringComparison.OrdinalIgnoreCase);
+            var installedShort = Short(installedHash);
+            var latestShort = Short(latest);
+            return new UpdateStatus(available, installedHash, latest, recipe.WebUrl,
+                available ? $"{installedShort} → {latestShort}" : $"{installedShort} · up to date",
+                available ? $"installed {installedShort} · latest {latestShort} · update available"
+                       : $"installed {installedShort} · latest {latestShort} · up to date");
         }
         catch { return null; }
     }
