@@ -173,7 +173,7 @@ public static class BoardClient
                 if (!p.TryGetProperty("id", out var id) || id.GetString() != portId) continue;
                 // Absent or non-numeric (a JSON null, say) gives no verdict, not zero.
                 double? verdict = p.TryGetProperty("verdict", out var v) && v.ValueKind == JsonValueKind.Number
-                    ? v.GetDouble() : (double?)null;
+                    ? v.GetDouble() : null;
                 return new PortCounts(
                     p.GetProperty("playing").GetInt32(),
                     p.GetProperty("online").GetInt32(),
@@ -292,12 +292,12 @@ public static class BoardClient
             if (!res.IsSuccessStatusCode) return null;
             using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync(ct));
             var root = doc.RootElement;
-            var verified = new List<BoardPort>();
+            var boardPorts = new List<BoardPort>();
             // Missing or non-array ports still give a snapshot with an empty list. Missing fields
             // become "", 0 or null, and only a JSON true counts as verified.
             if (root.TryGetProperty("ports", out var ports) && ports.ValueKind == JsonValueKind.Array)
                 foreach (var p in ports.EnumerateArray())
-                    verified.Add(new BoardPort(
+                    boardPorts.Add(new BoardPort(
                         Str(p, "id"), Str(p, "name"), Str(p, "gpu"),
                         Int(p, "playing"), Int(p, "online"), Int(p, "reviews"),
                         Num(p, "verdict"), IntOrNull(p, "score"),
@@ -328,7 +328,7 @@ public static class BoardClient
                 Int(root, "installs"),
                 total,
                 verdict,
-                verified);
+                boardPorts);
         }
         catch (Exception ex)
         {

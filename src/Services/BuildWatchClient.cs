@@ -126,7 +126,7 @@ public static class BuildWatchClient
 
             if (p.TryGetProperty("metrics", out var m) && m.ValueKind == JsonValueKind.Object)
             {
-                e.Fps = Percent(Str(m, "fps"));
+                e.Fps = ParseNumber(Str(m, "fps"));
                 // Fraction("97.3%") and Fraction("0.973") are both stored as 0.973; Fps stays unscaled.
                 e.Story = Fraction(Str(m, "story"));
                 e.Render = Fraction(Str(m, "graphics"));
@@ -177,7 +177,7 @@ public static class BuildWatchClient
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetDouble(out var d) ? d : 0;
 
     // The board writes measurements as "97.3%" or "0.412", or leaves them empty.
-    static double Percent(string text)
+    static double ParseNumber(string text)
     {
         // Only digits and dots survive, so "97.3%" gives 97.3 and "1.2.3" fails to parse, giving
         // 0.
@@ -186,7 +186,7 @@ public static class BuildWatchClient
     }
 
     // A percentage is scaled to a fraction; a plain fraction is kept as it is.
-    static double Fraction(string text) => text.Contains('%') ? Percent(text) / 100.0 : Percent(text);
+    static double Fraction(string text) => text.Contains('%') ? ParseNumber(text) / 100.0 : ParseNumber(text);
 
     static string[] Strings(JsonElement e, string name)
     {

@@ -43,7 +43,7 @@ namespace ViceLauncher.Services
             // the port exited with 0.
             string text = Strip(output);
 
-            // --- 1. What the port says about itself, before any exit code is interpreted.
+            // --- What the port says about itself, before any exit code is interpreted.
             if (text.Contains("cannot run the translated shaders", StringComparison.OrdinalIgnoreCase))
                 return Environment(
                     "this Direct3D 12 cannot run the translated shaders",
@@ -183,7 +183,7 @@ namespace ViceLauncher.Services
                     "Look for the crash report in the port's folder, try a newer build, and send it to that port's own tracker.");
 
             // A debug break or single step ends the process with a status of its own.
-            if (code == unchecked((uint)(int)0x80000003) || code == unchecked((uint)(int)0x80000004))
+            if (code == 0x80000003 || code == 0x80000004)
                 return Port(
                     "the game hit a debug break and stopped",
                     "The port called a debug break - an assertion, a guard in its own code, or its crash handler deciding it could not continue. Windows reports that as 0x80000003. Nothing outside the port asked for it.",
@@ -295,7 +295,7 @@ namespace ViceLauncher.Services
 
             // Only exit codes outside the switch get here, after the Xalia check, with the text
             // already stripped.
-            return Unknown(exitCode, text);
+            return Fallback(exitCode, text);
         }
 
         /// <summary>
@@ -418,7 +418,7 @@ namespace ViceLauncher.Services
         /// This is called only from the end of Classify. A panic with a non-zero code already
         /// returned there, so the panic branch here fires only when the port exited with 0.
         /// </summary>
-        static FailureInfo Unknown(int exitCode, string text)
+        static FailureInfo Fallback(int exitCode, string text)
         {
             // A panic is the port's own bug whatever the exit code says.
             if (text.Contains("panicked at", StringComparison.OrdinalIgnoreCase))

@@ -86,8 +86,8 @@ public static class HailsClient
             if (repo.Length == 0) continue;
 
             var percent = cells.Select(c => Share.Match(c)).FirstOrDefault(m => m.Success);
-            var met = cells.Select(c => Milestones.Match(c)).FirstOrDefault(m => m.Success);
-            int k = met is null ? 0 : int.Parse(met.Groups[1].Value, CultureInfo.InvariantCulture);
+            var milestoneMatch = cells.Select(c => Milestones.Match(c)).FirstOrDefault(m => m.Success);
+            int milestonesMet = milestoneMatch is null ? 0 : int.Parse(milestoneMatch.Groups[1].Value, CultureInfo.InvariantCulture);
             var name = link.Groups[1].Value.Trim();
             var rank = cells.Length > 0 && int.TryParse(cells[0], out var n) ? n : ports.Count + 1;
 
@@ -99,8 +99,8 @@ public static class HailsClient
                 FromHails = true,
                 Percent = percent is null ? 0 : double.Parse(percent.Groups[1].Value, CultureInfo.InvariantCulture),
                 // The share of the site's 25 milestones met.
-                Render = Math.Clamp(k / 25.0, 0, 1),
-                Summary = $"Number {rank} on the ranking site, meeting {k} of its 25 milestones.",
+                Render = Math.Clamp(milestonesMet / 25.0, 0, 1),
+                Summary = $"Number {rank} on the ranking site, meeting {milestonesMet} of its 25 milestones.",
             });
             if (ports.Count == MaxPorts) break;
         }

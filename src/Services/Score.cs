@@ -24,12 +24,12 @@ public static class Score
     /// 0 to 100. A build that does not run scores 0. Otherwise: the GPU vendor (30 for a match,
     /// 20 when the port names none or the card is unknown, 0 for another vendor), how far along
     /// it is (0.3 per percent), speed (20, full at 30 fps), stability (10), and 10 more when the
-    /// port is tuned for a card no bigger than this one.
+    /// card is no bigger than the one the port is tuned for.
     /// </summary>
     public static int Fit(Effort e, Rig rig)
     {
         if (!Runs(e)) return 0;
-        double fit = Vendor(e, rig) switch { VendorMatch.Match => 30, VendorMatch.Other => 0, _ => 20 };
+        double fit = MatchVendor(e, rig) switch { VendorMatch.Match => 30, VendorMatch.Other => 0, _ => 20 };
         fit += Math.Clamp(e.Percent, 0, 100) * 0.3;
         fit += Math.Min(Math.Max(e.Fps, 0) / 30, 1) * 20;
         fit += Share(e.Stability) * 10;
@@ -63,7 +63,7 @@ public static class Score
             return "This number is the ranking site's own score from players' reports, not a fit worked out for this PC.";
         if (!Runs(e) || fit <= 0)
             return "There is no playable build yet, so there is nothing to fit to this PC.";
-        string reason = Vendor(e, rig) switch
+        string reason = MatchVendor(e, rig) switch
         {
             VendorMatch.Match => $"Made for {string.Join("/", e.Gpu)} cards, which matches your {rig.GpuName}.",
             VendorMatch.Other => $"Made for {string.Join("/", e.Gpu)} cards, and your {rig.GpuName} is not one, so expect trouble.",
@@ -76,7 +76,7 @@ public static class Score
 
     enum VendorMatch { Any, Match, Other }
 
-    static VendorMatch Vendor(Effort e, Rig rig)
+    static VendorMatch MatchVendor(Effort e, Rig rig)
     {
         if (e.Gpu.Length == 0 || string.IsNullOrWhiteSpace(rig.GpuVendor)
             || string.Equals(rig.GpuVendor, "Unknown", StringComparison.OrdinalIgnoreCase))

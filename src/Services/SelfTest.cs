@@ -301,8 +301,8 @@ public static class SelfTest
 
         // A missing DLL is the Visual C++ runtime, which the launcher carries and
         // can place beside the port without asking for permission.
-        var reshadeMissing = FailureClassifier.Classify(unchecked((int)0xC0000135), "");
-        Check("a missing DLL is marked as the Visual C++ runtime", reshadeMissing.NeedsVcRuntime, reshadeMissing.Reason);
+        var missingDll = FailureClassifier.Classify(unchecked((int)0xC0000135), "");
+        Check("a missing DLL is marked as the Visual C++ runtime", missingDll.NeedsVcRuntime, missingDll.Reason);
         Check("the launcher carries the runtime for the no-permission answer", VcRuntime.CanDeployLocal, Path.Combine(AppContext.BaseDirectory, "Redist"));
 
         // Six hex characters of a new Guid give each run its own temp folder.
@@ -318,12 +318,12 @@ public static class SelfTest
         // The runtime's location comes from the port's own folder, and a port with
         // no folder has to say so rather than invent one.
         var wsRoot = Path.Combine(Path.GetTempPath(), "vl-ws-" + Guid.NewGuid().ToString("N")[..6]);
-        var rivalDir = Path.Combine(wsRoot, "hails-port", "game");
-        Directory.CreateDirectory(rivalDir);
+        var portGameDir = Path.Combine(wsRoot, "hails-port", "game");
+        Directory.CreateDirectory(portGameDir);
         var wsSettings = new Settings { WorkspaceRoot = wsRoot };
         // With no exe known, the folder is the workspace root, then the port id, then game.
         Check("the runtime lands in the port's game folder when the exe is unknown",
-            VcRuntime.TargetFolder(wsSettings, "hails-port", new PortState()) == rivalDir, VcRuntime.TargetFolder(wsSettings, "hails-port", new PortState()) ?? "null");
+            VcRuntime.TargetFolder(wsSettings, "hails-port", new PortState()) == portGameDir, VcRuntime.TargetFolder(wsSettings, "hails-port", new PortState()) ?? "null");
         Check("and says so when the port has no folder at all", VcRuntime.TargetFolder(wsSettings, "not-installed", new PortState()) == null);
 
         Directory.Delete(wsRoot, true);
@@ -345,7 +345,7 @@ public static class SelfTest
         // The ask comes after a real session and stops once answered.
         Check("a star is asked for after a real session", StarAsk.Due(TimeSpan.FromMinutes(30), false) && !StarAsk.Due(TimeSpan.FromMinutes(2), false));
         Check("a star is never asked twice", !StarAsk.Due(TimeSpan.FromMinutes(30), true));
-        Check("the star link is the project", true, "https://github.com/DaldeRex/ViceLauncher");
+        Check("the star link is the project", StarAsk.Url == "https://github.com/DaldeRex/ViceLauncher", StarAsk.Url);
 
         // Exit codes and log tails: what stopped the game, and whether a report
         // is worth offering.

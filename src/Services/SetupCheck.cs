@@ -70,7 +70,7 @@ public static class SetupCheck
             freeGb < 0 || freeGb >= 15,
             freeGb < 0 ? "Unknown" : $"{freeGb:0.0} GB free; a source build needs about 15 GB."));
 
-        bool git = Toolchain.FindGit();
+        bool git = Toolchain.HasGit();
         // Missing git or Rust still counts as a failure, although the launcher installs both
         // later.
         items.Add(new SetupItem("git", git, git ? "Found" : "Not found yet: needed by source builds, and the launcher installs it on first use."));

@@ -153,8 +153,7 @@ public static class SystemInfo
 
             // Names are tried in this order, each across the whole tree. The first name found
             // wins, and the largest .exe is used only when none matches.
-            string[] candidates = new[] { "game_scarlett_master.exe", "GTA6.exe", "Default.exe" };
-            scan.Exe = candidates
+            scan.Exe = InstallEngine.GameExeNames
                 .Select(n => Directory.EnumerateFiles(folder, n, SearchOption.AllDirectories).FirstOrDefault())
                 .FirstOrDefault(p => p is not null);
             scan.Exe ??= Directory.EnumerateFiles(folder, "*.exe", SearchOption.AllDirectories)

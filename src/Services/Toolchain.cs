@@ -16,7 +16,7 @@ public static class Toolchain
     public static string? Cargo => Found("cargo",
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cargo", "bin", "cargo.exe"));
 
-    public static bool FindGit() => Git != null;
+    public static bool HasGit() => Git != null;
 
     public static bool HasCargo => Cargo != null;
 
