@@ -95,8 +95,7 @@ public partial class App : Application
         if (string.IsNullOrWhiteSpace(settings.GameFolder))
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            var first = new FirstRunWindow(settings);
-            first.ShowDialog();
+            new FirstRunWindow(settings).ShowDialog();
             ShutdownMode = ShutdownMode.OnMainWindowClose;
         }
         // A version with earlier data notes sees the choice once more, with the current wording.

@@ -129,14 +129,14 @@ public partial class ConsoleWindow : Window
         if (WindowState != WindowState.Minimized) ConsoleBox.ScrollToEnd();
     }
 
-    void Tick(double initialRamGb)
+    void Tick(double ramTotalGb)
     {
         // While minimized, no samples are taken and the charts and clock are not updated.
         if (WindowState == WindowState.Minimized) return;
         var metrics = _monitor.Sample();
         // Falls back to the constructor's total when the sample reports none. If both are zero,
         // only used GB is shown and the chart gets 0.
-        var ram = metrics.RamTotalGb > 0 ? metrics.RamTotalGb : initialRamGb;
+        var ram = metrics.RamTotalGb > 0 ? metrics.RamTotalGb : ramTotalGb;
         _cpuValue.Text = $"{metrics.CpuPercent:0}%";
         _cpuChart.Add(metrics.CpuPercent);
         // E.g. 4.0 GB used of 16.0 shows "4.0 / 16.0 GB · 25%".

@@ -115,7 +115,7 @@ public partial class FirstRunWindow : Window
     private async void GameFind_Click(object sender, RoutedEventArgs e)
     {
         GameFind.IsEnabled = false;
-        StageStatus("Looking for the game on your drives…");
+        ShowScanStatus("Looking for the game on your drives…");
         try
         {
             // The search is limited to 45 seconds. Cancellation through this token ends in the
@@ -125,7 +125,7 @@ public partial class FirstRunWindow : Window
 
             if (found == null)
             {
-                StageStatus("Could not find it automatically. Use Browse… to point at the folder.");
+                ShowScanStatus("Could not find it automatically. Use Browse… to point at the folder.");
                 return;
             }
             _gameFolder = found;
@@ -137,11 +137,11 @@ public partial class FirstRunWindow : Window
         }
         catch (OperationCanceledException)
         {
-            StageStatus("The search took too long. Use Browse… to point at the folder.");
+            ShowScanStatus("The search took too long. Use Browse… to point at the folder.");
         }
         catch (Exception ex)
         {
-            StageStatus("Could not search: " + ex.Message);
+            ShowScanStatus("Could not search: " + ex.Message);
         }
         finally
         {
@@ -149,7 +149,7 @@ public partial class FirstRunWindow : Window
         }
     }
 
-    private void StageStatus(string text)
+    private void ShowScanStatus(string text)
     {
         GameScan.Text = text;
         GameScan.Foreground = Brush("MutedBrush");

@@ -30,9 +30,9 @@ public partial class MainWindow : Window
         row.Children.Add(_cancel);
         TextBlock shaderNote = null;
         // The shader button needs a recipe and a ready port, plus either recipe shader prep or a
-        // non-blank command from PortTools.ShaderCommand (Item1).
+        // non-blank command from PortTools.ShaderCommand.
         if (_recipe != null && _state.IsReady
-            && (_recipe.ShaderPrep.IsConfigured || !string.IsNullOrWhiteSpace(PortTools.ShaderCommand(_settings, _effort.Id, _recipe).Item1)))
+            && (_recipe.ShaderPrep.IsConfigured || !string.IsNullOrWhiteSpace(PortTools.ShaderCommand(_settings, _effort.Id, _recipe).exe)))
         {
             var prep = new Button
             {
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
             row.Children.Add(review);
         }
 
-        // Starts disabled; the shown code never enables it here.
+        // Starts disabled; AppendLog and RefreshLogBox enable it once the log has text.
         _logToggle = new Button { Style = (Style)FindResource("Ghost"), Content = "Log", Margin = new Thickness(4, 0, 0, 0), IsEnabled = false };
         _logToggle.Click += (_, _) => { _logVisible = !_logVisible; RefreshLogBox(); };
         row.Children.Add(_logToggle);
@@ -91,8 +91,8 @@ public partial class MainWindow : Window
         // A port from a runner file can be read back and edited; built-in runners cannot.
         if (RunnerCatalog.IsUserEntry(_effort.Id))
         {
-            var add = new Button { Style = (Style)FindResource("Ghost"), Content = "Edit runner", Margin = new Thickness(4, 0, 0, 0) };
-            add.Click += (_, _) =>
+            var editRunner = new Button { Style = (Style)FindResource("Ghost"), Content = "Edit runner", Margin = new Thickness(4, 0, 0, 0) };
+            editRunner.Click += (_, _) =>
             {
                 var entry = RunnerCatalog.Find(_effort.Id);
                 if (entry == null) return;
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
                 // saved; the load is not awaited.
                 LoadPortsAsync();
             };
-            row.Children.Add(add);
+            row.Children.Add(editRunner);
         }
 
         // Without a note the row keeps its own bottom margin. With one, that margin moves to the
@@ -390,7 +390,7 @@ public partial class MainWindow : Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Left
         });
 
-        var wrapper = new Border
+        return new Border
         {
             BorderBrush = Brush("LineBrush"),
             BorderThickness = new Thickness(0, 1, 0, 1),
@@ -398,7 +398,6 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 0, 16),
             Child = band
         };
-        return wrapper;
     }
 
     /// <summary>One equal column of the band. Columns after the first carry a left hairline.</summary>

@@ -36,7 +36,7 @@ public partial class MainWindow
             "If ViceLauncher has done well for you, a star on GitHub helps other people find it.\n\n" +
             "Open the repository and leave one?",
             "ViceLauncher", MessageBoxButton.YesNo, MessageBoxImage.None, MessageBoxResult.No) == MessageBoxResult.Yes)
-            OpenPath("https://github.com/DaldeRex/ViceLauncher");
+            OpenPath(StarAsk.Url);
     }
 
     void OpenPath(string path)

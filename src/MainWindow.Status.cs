@@ -12,7 +12,7 @@ public partial class MainWindow
 {
     void ScanInstalledFiles(PortState state, Effort effort)
     {
-        var files = RunnerFiles(state, effort);
+        var files = FilesToScan(state, effort);
         if (files.Count == 0) return;
         _ = Task.Run(() =>
         {
@@ -71,7 +71,7 @@ public partial class MainWindow
         });
     }
 
-    List<string> RunnerFiles(PortState state, Effort effort)
+    List<string> FilesToScan(PortState state, Effort effort)
     {
         var files = new List<string>();
         // Paths are compared case-insensitively, so a file reached from two folders is scanned
@@ -578,5 +578,5 @@ public partial class MainWindow
     static System.Windows.Media.SolidColorBrush Brush(string key) => (System.Windows.Media.SolidColorBrush)Application.Current.FindResource(key);
 
     void ViceBoard_Click(object sender, RoutedEventArgs e) => OpenPath("https://dalderex.github.io/ViceLauncher/");
-    void Star_Click(object sender, RoutedEventArgs e) => OpenPath("https://github.com/DaldeRex/ViceLauncher");
+    void Star_Click(object sender, RoutedEventArgs e) => OpenPath(StarAsk.Url);
 }

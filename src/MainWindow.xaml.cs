@@ -87,8 +87,7 @@ public partial class MainWindow : System.Windows.Window
             {
                 var folder = _settings.GameFolder;
                 // The folder is copied before Task.Run so the scan uses the value read now.
-                var scan = await System.Threading.Tasks.Task.Run(() => Services.SystemInfo.Scan(folder));
-                _scan = scan;
+                _scan = await System.Threading.Tasks.Task.Run(() => Services.SystemInfo.Scan(folder));
                 // The detail is not rebuilt while an install or launch is in progress.
                 if (!_busy && !_running) BuildDetail();
             }
@@ -193,7 +192,7 @@ public partial class MainWindow : System.Windows.Window
             foreach (var runner in Services.RunnerCatalog.All())
                 if (!candidates.Any(e => string.Equals(e.Id, runner.Id, System.StringComparison.OrdinalIgnoreCase)))
                 {
-                    var fake = new Model.Effort
+                    var runnerPort = new Model.Effort
                     {
                         Id = runner.Id, Name = runner.Name, Repo = runner.Recipe.Repo.Length > 0 ? runner.Recipe.Repo : runner.Repo,
                         Approach = runner.Approach, Gpu = runner.Gpu, Summary = runner.Notes,
@@ -203,8 +202,8 @@ public partial class MainWindow : System.Windows.Window
                         Menu = runner.Fps > 0 ? 1 : 0, World = runner.Fps > 0 ? 1 : 0,
                         Playable = runner.Fps > 0 ? 1 : 0,
                     };
-                    fake.Percent = runner.Percent > 0 ? runner.Percent : Services.Score.Percent(fake);
-                    Add(fake);
+                    runnerPort.Percent = runner.Percent > 0 ? runner.Percent : Services.Score.Percent(runnerPort);
+                    Add(runnerPort);
                 }
             if (_settings.HailsSources)
                 await MergeHailsAsync(candidates, force);
@@ -270,14 +269,14 @@ public partial class MainWindow : System.Windows.Window
             LoadPortSizes();
             // Ports with a homepage, a clone or a url source are not repo-checked, and neither are
             // ports whose recipe fails to load. The next loop clears RepoGone for the first kind.
-            var reviewList = new System.Collections.Generic.List<Model.Effort>();
+            var repoCheckList = new System.Collections.Generic.List<Model.Effort>();
             foreach (var e in sorted)
                 try
                 {
                     var rec = Services.RecipeStore.Load(e.Id);
                     if (!string.IsNullOrWhiteSpace(rec.Homepage) || !string.IsNullOrWhiteSpace(rec.Clone)
                         || System.String.Equals(rec.Source.Type, "url", System.StringComparison.OrdinalIgnoreCase)) continue;
-                    reviewList.Add(e);
+                    repoCheckList.Add(e);
                 }
                 catch { }
             foreach (var e in sorted)
@@ -291,7 +290,7 @@ public partial class MainWindow : System.Windows.Window
             // This task is not awaited, so the list appears before repo checks finish. The
             // callback reloads the recipe and gives up if the load fails or the port has a
             // homepage, clone or url source.
-            Services.RepoCheck.CheckAsync(reviewList, effort =>
+            Services.RepoCheck.CheckAsync(repoCheckList, effort =>
             {
                 try
                 {

@@ -119,7 +119,7 @@ public partial class PortToolsWindow : Window
     {
         string name = SelectedPreset();
         LaunchPreset? preset = FindPreset(name);
-        EnvBox.Text = preset == null ? Lines(_prefs.Env) : Lines(preset.Env);
+        EnvBox.Text = preset == null ? FormatEnv(_prefs.Env) : FormatEnv(preset.Env);
         PresetArgsBox.Text = preset?.Args ?? (name == DefaultPreset ? _prefs.Args : "");
     }
 
@@ -631,7 +631,7 @@ public partial class PortToolsWindow : Window
     /// <summary>
     /// Keys are sorted ignoring case: {b=2, A=1} becomes "A=1" then "b=2".
     /// </summary>
-    private static string Lines(Dictionary<string, string> env) =>
+    private static string FormatEnv(Dictionary<string, string> env) =>
         string.Join(Environment.NewLine,
             env.OrderBy(p => p.Key, StringComparer.OrdinalIgnoreCase).Select(p => p.Key + "=" + p.Value));
 
