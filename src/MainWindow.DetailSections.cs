@@ -363,7 +363,7 @@ public partial class MainWindow : Window
     {
         var pair = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
 
-        var grid = new DockPanel { LastChildFill = true };
+        var line = new DockPanel { LastChildFill = true };
         var check = new CheckBox
         {
             Style = (Style)FindResource("Check"), IsChecked = flag.IsChecked,
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
         check.Checked += (_, _) => SaveFlag(flag, effort, true);
         check.Unchecked += (_, _) => SaveFlag(flag, effort, false);
         DockPanel.SetDock(check, Dock.Left);
-        grid.Children.Add(check);
+        line.Children.Add(check);
 
         // Only non-plain flags take a value. The box is editable only while the flag is ticked.
         if (flag.Kind != FlagKind.Plain)
@@ -396,10 +396,10 @@ public partial class MainWindow : Window
             check.Checked += (_, _) => valueBox.IsEnabled = true;
             check.Unchecked += (_, _) => valueBox.IsEnabled = false;
             DockPanel.SetDock(valueBox, Dock.Right);
-            grid.Children.Add(valueBox);
+            line.Children.Add(valueBox);
         }
 
-        pair.Children.Add(grid);
+        pair.Children.Add(line);
 
         if (!string.IsNullOrWhiteSpace(flag.Desc))
             pair.Children.Add(new TextBlock

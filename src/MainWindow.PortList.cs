@@ -69,9 +69,9 @@ public partial class MainWindow : Window
     /// When the known set is empty, it is seeded with every listed port and
     /// nothing is reported as new.
     /// </summary>
-    List<Effort> DetectNewPorts(List<Effort> ordered)
+    List<Effort> DetectNewPorts(List<Effort> ports)
     {
-        var ids = ordered.Select(e => e.Id).ToList();
+        var ids = ports.Select(e => e.Id).ToList();
         var known = _settings.KnownPorts;
         if (known.Count == 0)
         {
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
 
         // The fresh list must be taken before known is extended below, or nothing would ever count
         // as new.
-        var fresh = ordered.Where(e => !known.Contains(e.Id)).ToList();
+        var fresh = ports.Where(e => !known.Contains(e.Id)).ToList();
         foreach (var id in ids)
             if (!known.Contains(id)) known.Add(id);
         return fresh;

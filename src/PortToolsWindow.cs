@@ -14,7 +14,7 @@ using ViceLauncher.Services;
 namespace ViceLauncher;
 
 /// <summary>
-/// The things a port page gives an ordinary version does not have.
+/// The tools for one port that its page in the main window does not have.
 /// </summary>
 public partial class PortToolsWindow : Window
 {
