@@ -355,13 +355,13 @@ public partial class MainWindow : Window
     {
         // A measured frame rate (Fps > 0) is the test for a playable build. Fit, speed and
         // graphics show a dash without one; progress always shows.
-        var has = e.Fps > 0;
+        var playable = e.Fps > 0;
         var grid = new Grid { MaxWidth = 1080, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         for (var i = 0; i < 4; i++)
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         grid.Children.Add(BandCell("FIT FOR THIS PC",
-            has ? e.Fit.ToString() : "–", has ? Score.FitLabel(e.Fit) : "no playable build", has, first: true));
+            playable ? e.Fit.ToString() : "–", playable ? Score.FitLabel(e.Fit) : "no playable build", playable, first: true));
 
         var bar = new ProgressBar { Style = (Style)FindResource("Bar"), Height = 4, Minimum = 0, Maximum = 100,
             Value = e.Percent, Margin = new Thickness(0, 6, 0, 4), Width = 200, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
@@ -370,13 +370,13 @@ public partial class MainWindow : Window
         Grid.SetColumn(prog, 1);
         grid.Children.Add(prog);
 
-        var speed = BandCell("SPEED", has ? $"{e.Fps:0} fps" : "–",
-            has ? "on the test rig" : "no playable build", has, false);
+        var speed = BandCell("SPEED", playable ? $"{e.Fps:0} fps" : "–",
+            playable ? "on the test rig" : "no playable build", playable, false);
         Grid.SetColumn(speed, 2);
         grid.Children.Add(speed);
 
         var graphics = BandCell("GRAPHICS",
-            has && e.Render > 0 ? $"{e.Render * 100:0}%" : "–", has ? Score.RenderLabel(e.Render) : "no playable build", has, false);
+            playable && e.Render > 0 ? $"{e.Render * 100:0}%" : "–", playable ? Score.RenderLabel(e.Render) : "no playable build", playable, false);
         Grid.SetColumn(graphics, 3);
         grid.Children.Add(graphics);
 

@@ -23,14 +23,14 @@ public sealed class BoardServer : IDisposable
     static readonly TimeSpan ReviewEvery = TimeSpan.FromDays(1);
 
     sealed record Beat(DateTime At, string? Port);
-    sealed record Given(string Install, string Port, int Verdict, DateTime At);
+    sealed record StoredReview(string Install, string Port, int Verdict, DateTime At);
 
     readonly HttpListener _listener = new();
     readonly object _gate = new();
     readonly Dictionary<string, Beat> _last = new();                      // install -> its latest beat
     readonly Dictionary<string, (string Name, string Gpu)> _ports = new(); // port -> as last named
     readonly Dictionary<string, HashSet<string>> _seenOn = new();         // port -> installs that ran it
-    readonly List<Given> _reviews = new();
+    readonly List<StoredReview> _reviews = new();
 
     public string Url { get; }
 
@@ -113,7 +113,7 @@ public sealed class BoardServer : IDisposable
         var earlier = _reviews.LastOrDefault(r => r.Install == install && r.Port == port);
         if (earlier is not null && now - earlier.At < ReviewEvery)
             return (409, new { error = "Already reviewed today.", next_allowed = Unix(earlier.At + ReviewEvery) });
-        _reviews.Add(new Given(install, port, verdict, now));
+        _reviews.Add(new StoredReview(install, port, verdict, now));
         return (200, new { ok = true, next_allowed = Unix(now + ReviewEvery) });
     }
 
