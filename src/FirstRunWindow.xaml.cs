@@ -193,8 +193,7 @@ public partial class FirstRunWindow : Window
 
         if (string.IsNullOrWhiteSpace(folder))
         {
-            GameScan.Text = "Pick the folder that holds GTA VI to continue.";
-            GameScan.Foreground = Brush("MutedBrush");
+            ShowScanStatus("Pick the folder that holds GTA VI to continue.");
             NextButton.IsEnabled = false;
             return;
         }
@@ -206,8 +205,7 @@ public partial class FirstRunWindow : Window
             return;
         }
 
-        GameScan.Text = "Counting game files…";
-        GameScan.Foreground = Brush("MutedBrush");
+        ShowScanStatus("Counting game files…");
 
         var scan = await Task.Run(() => SystemInfo.Scan(folder));
 
@@ -219,8 +217,7 @@ public partial class FirstRunWindow : Window
 
         if (scan.LooksLikeGame)
         {
-            GameScan.Text = "Found " + scan.Summary;
-            GameScan.Foreground = Brush("MutedBrush");
+            ShowScanStatus("Found " + scan.Summary);
         }
         else
         {
